@@ -485,7 +485,7 @@ public partial class FirmwareUpdateWindow : Window
             await Qi100BootloaderClient.EraseApplicationFlashAsync(
                 bootConnection,
                 CancellationToken.None,
-                onProgress: line =>
+                onProgressLine: line =>
                 {
                     if (line.Contains("Flash Block Erase", StringComparison.OrdinalIgnoreCase)
                         || line.Contains("Erase", StringComparison.OrdinalIgnoreCase))
@@ -838,13 +838,13 @@ public partial class FirmwareUpdateWindow : Window
     {
         if (_manualPassThroughActive && _manualBootConnection != null)
         {
-            // Here endSupervisoryMode is requested explicitly, while the automatic update passes
+            // Here throughBridge is requested explicitly, while the automatic update passes
             // the connection's bridge flag. Without a target, index 0 is used.
             await Qi100HmiPassThroughBridge.TryDisableAsync(
                 _manualBootConnection,
                 CancellationToken.None,
                 _firmwareTarget?.PassThroughTcpComIndex ?? 0,
-                endSupervisoryMode: true);
+                throughBridge: true);
         }
 
         if (_manualBootConnectionOwned && _manualBootConnection != null)
@@ -983,7 +983,7 @@ public partial class FirmwareUpdateWindow : Window
                 await Qi100BootloaderClient.EraseApplicationFlashAsync(
                     connection,
                     CancellationToken.None,
-                    onProgress: line =>
+                    onProgressLine: line =>
                     {
                         Dispatcher.Invoke(() => FirmwareCompatibilityText.Text = line);
                     },

@@ -1,40 +1,86 @@
+/*
+ * Keeps one SQLite row per saved production worksheet report in a database file inside the
+ * explorer directory, and serves those rows back as list items or full worksheets. Every public
+ * operation takes the same process-wide lock, opens a new connection and runs the schema check
+ * before touching the table, so the table is created, or given its later columns, on first use.
+ * Insert and Update bind their values through one shared method, so both write the same columns
+ * from the same worksheet fields. The read and delete methods return empty or false when the
+ * database file is absent, so they never create it. Deleting a row also removes its report file
+ * and companion PDF.
+ */
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
 namespace BriveRen.Services;
 
 /// <summary>
-/// Stores saved production worksheet entries in the current test data folder SQLite database.
+/// One row of the production log list.
 /// </summary>
+public sealed class ProductionLogListItem
+{
+    public long Id { get; init; }
+    /// <summary>
+    /// Converted to local time from the stored UTC text by ParseSavedAt; unlike Date, it is set by
+    /// the store, not typed on the worksheet.
+    /// </summary>
+    public DateTime SavedAt { get; init; }
+    public string Customer { get; init; } = string.Empty;
+    /// <summary>
+    /// Worksheet date text from the UnitDate column, shown exactly as it was entered.
+    /// </summary>
+    public string Date { get; init; } = string.Empty;
+    public string Model { get; init; } = string.Empty;
+    public string SerialNo { get; init; } = string.Empty;
+    public string SensorFirmware { get; init; } = string.Empty;
+    public string SalesJobRef { get; init; } = string.Empty;
+    public string Destination { get; init; } = string.Empty;
+    public string Application { get; init; } = string.Empty;
+    public string LoggedInUser { get; init; } = string.Empty;
+    public string ReportPath { get; init; } = string.Empty;
+
+    public string ReportFileName =>
+        !string.IsNullOrWhiteSpace(ReportPath) ? Path.GetFileName(ReportPath) : string.Empty;
+}
+
 public static class ProductionLogSqliteStore
 {
     public const string DatabaseFileName = "production-logs.db";
+
+    /// <summary>
+    /// Serializes all database work within this process: every public method holds it from opening
+    /// the connection until the last read.
+    /// </summary>
     private static readonly object SyncRoot = new();
 
     /// <summary>
-    /// Returns null when no test data folder is configured, so callers can treat "no database"
-    /// without opening or creating anything.
+    /// Returns null when no test-data folder is configured. Unlike OpenConnection, it creates
+    /// neither the folder nor the file.
     /// </summary>
     public static string? GetDatabasePath()
     {
-        var dataDir = ProductionDataStore.GetExplorerDirectoryPath();
-        return dataDir is null ? null : Path.Combine(dataDir, DatabaseFileName);
+        var dir = ProductionDataStore.GetExplorerDirectoryPath();
+        return dir == null ? null : Path.Combine(dir, DatabaseFileName);
     }
 
-    public static void Insert(ProductionWorksheetReportData data, string reportPath)
+    /// <summary>Inserts a worksheet log row after a DOCX report is saved.</summary>
+    public static long Insert(ProductionWorksheetReportData data, string reportPath)
     {
         ArgumentNullException.ThrowIfNull(data);
-
+        // A blank path is rejected because ReportPath is NOT NULL and TryDeleteLog uses it to find
+        // files to remove; the stored value is trimmed.
         if (string.IsNullOrWhiteSpace(reportPath))
+        {
             throw new ArgumentException("Report path is required.", nameof(reportPath));
+        }
 
-        // One lock serializes every read, write and schema check in this process; SQLite file
-        // locking still applies across processes.
         lock (SyncRoot)
         {
-            // Opening creates the folder and database file if they are missing, so the first
-            // insert is what brings the database into existence.
             using var connection = OpenConnection();
+            // Runs on every connection; CREATE TABLE IF NOT EXISTS and the column probes do
+            // nothing once the table is current.
             EnsureSchema(connection);
 
             using var command = connection.CreateCommand();
@@ -53,7 +99,7 @@ INSERT INTO ProductionLogs (
     DiagPlus5V, DiagPlus15V, DiagPlus24V,
     DiagMotorSpeed, DiagBulbWatts, DiagBulbPowerMa,
     CalCheckSerialNo, StandardizeSlope, StandardizeOffset,
-    MeasurementsJson
+    MeasurementsJson, Comments
 ) VALUES (
     $savedAtUtc, $reportPath, $loggedInUser,
     $customer, $unitDate, $model, $serialNo, $salesJobRef, $destination, $application,
@@ -67,78 +113,189 @@ INSERT INTO ProductionLogs (
     $diagPlus5V, $diagPlus15V, $diagPlus24V,
     $diagMotorSpeed, $diagBulbWatts, $diagBulbPowerMa,
     $calCheckSerialNo, $standardizeSlope, $standardizeOffset,
-    $measurementsJson
+    $measurementsJson, $comments
 );
 """;
 
-            // Round-trip "O" format keeps the UTC marker, which ParseSavedAt relies on to convert
-            // back to local time.
-            Add(command, "$savedAtUtc", DateTime.UtcNow.ToString("O"));
-            Add(command, "$reportPath", reportPath.Trim());
-            // Records the account active at save time; later sign-ins do not change it.
-            Add(command, "$loggedInUser", AuthSession.Current.AccountLabel);
-            Add(command, "$customer", data.Customer);
-            Add(command, "$unitDate", data.Date);
-            Add(command, "$model", data.Model);
-            Add(command, "$serialNo", data.SerialNo);
-            Add(command, "$salesJobRef", data.SalesJobRef);
-            Add(command, "$destination", data.Destination);
-            Add(command, "$application", data.Application);
-            Add(command, "$sensorFirmware", data.SensorFirmware);
-            Add(command, "$sensorPcbSerial", data.SensorPcbSerial);
-            Add(command, "$sensorBoardType", data.SensorBoardType);
-            Add(command, "$hmiFirmware", data.HmiFirmware);
-            Add(command, "$hmiPcbSerial", data.HmiPcbSerial);
-            Add(command, "$hmiBoardType", data.HmiBoardType);
-            Add(command, "$hmiDisplay", data.HmiDisplay);
-            Add(command, "$detectorManufacturer", data.DetectorManufacturer);
-            Add(command, "$detectorSerialNo", data.DetectorSerialNo);
-            Add(command, "$fieldbusType", data.FieldbusType);
-            Add(command, "$fieldbusIpAddress", data.FieldbusIpAddress);
-            Add(command, "$fieldbusSubnet", data.FieldbusSubnet);
-            Add(command, "$fieldbusDhcp", data.FieldbusDhcp);
-            Add(command, "$fieldbusModuleSerial", data.FieldbusModuleSerial);
-            Add(command, "$fieldbusFirmware", data.FieldbusFirmware);
-            Add(command, "$fieldbusPcbSerial", data.FieldbusPcbSerial);
-            Add(command, "$motorManufacturer", data.MotorManufacturer);
-            Add(command, "$enclosure", data.Enclosure);
-            Add(command, "$tempProbeFitted", data.TempProbeFitted);
-            Add(command, "$filter1", data.Filter1Wavelength);
-            Add(command, "$filter2", data.Filter2Wavelength);
-            Add(command, "$filter3", data.Filter3Wavelength);
-            Add(command, "$filter4", data.Filter4Wavelength);
-            Add(command, "$filter5", data.Filter5Wavelength);
-            Add(command, "$filter6", data.Filter6Wavelength);
-            Add(command, "$diagPlus5V", data.DiagPlus5V);
-            Add(command, "$diagPlus15V", data.DiagPlus15V);
-            Add(command, "$diagPlus24V", data.DiagPlus24V);
-            Add(command, "$diagMotorSpeed", data.DiagMotorSpeed);
-            Add(command, "$diagBulbWatts", data.DiagBulbWatts);
-            Add(command, "$diagBulbPowerMa", data.DiagBulbPowerMa);
-            Add(command, "$calCheckSerialNo", data.CalCheckSerialNo);
-            Add(command, "$standardizeSlope", data.StandardizeSlope);
-            Add(command, "$standardizeOffset", data.StandardizeOffset);
-            // Measurements are stored as one JSON array; a null list serializes to "null", which
-            // reads back as an empty list.
-            Add(command, "$measurementsJson",
-                System.Text.Json.JsonSerializer.Serialize(data.Measurements));
+            BindWorksheet(command, data, reportPath.Trim());
 
             command.ExecuteNonQuery();
+
+            // last_insert_rowid is per connection, so it must run on this connection straight
+            // after the insert to return the new row's Id.
+            using var idCommand = connection.CreateCommand();
+            idCommand.CommandText = "SELECT last_insert_rowid();";
+            // ExecuteScalar returns a boxed long here; Convert turns it into the Id the caller
+            // keeps for later Update or delete calls.
+            return Convert.ToInt64(idCommand.ExecuteScalar()!);
         }
     }
 
     /// <summary>
-    /// Newest first by Id, not by SavedAtUtc, so order follows insertion even if clocks were
-    /// changed.
+    /// Overwrites every worksheet column, SavedAtUtc and LoggedInUser. The stored report path
+    /// changes only when a non-blank reportPath is passed.
+    /// </summary>
+    public static void Update(long id, ProductionWorksheetReportData data, string? reportPath = null)
+    {
+        ArgumentNullException.ThrowIfNull(data);
+
+        lock (SyncRoot)
+        {
+            using var connection = OpenConnection();
+            EnsureSchema(connection);
+
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+UPDATE ProductionLogs SET
+    SavedAtUtc = $savedAtUtc,
+    ReportPath = CASE WHEN $replaceReportPath = 1 THEN $reportPath ELSE ReportPath END,
+    LoggedInUser = $loggedInUser,
+    Customer = $customer,
+    UnitDate = $unitDate,
+    Model = $model,
+    SerialNo = $serialNo,
+    SalesJobRef = $salesJobRef,
+    Destination = $destination,
+    Application = $application,
+    SensorFirmware = $sensorFirmware,
+    SensorPcbSerial = $sensorPcbSerial,
+    SensorBoardType = $sensorBoardType,
+    HmiFirmware = $hmiFirmware,
+    HmiPcbSerial = $hmiPcbSerial,
+    HmiBoardType = $hmiBoardType,
+    HmiDisplay = $hmiDisplay,
+    DetectorManufacturer = $detectorManufacturer,
+    DetectorSerialNo = $detectorSerialNo,
+    FieldbusType = $fieldbusType,
+    FieldbusIpAddress = $fieldbusIpAddress,
+    FieldbusSubnet = $fieldbusSubnet,
+    FieldbusDhcp = $fieldbusDhcp,
+    FieldbusModuleSerial = $fieldbusModuleSerial,
+    FieldbusFirmware = $fieldbusFirmware,
+    FieldbusPcbSerial = $fieldbusPcbSerial,
+    MotorManufacturer = $motorManufacturer,
+    Enclosure = $enclosure,
+    TempProbeFitted = $tempProbeFitted,
+    Filter1Wavelength = $filter1,
+    Filter2Wavelength = $filter2,
+    Filter3Wavelength = $filter3,
+    Filter4Wavelength = $filter4,
+    Filter5Wavelength = $filter5,
+    Filter6Wavelength = $filter6,
+    DiagPlus5V = $diagPlus5V,
+    DiagPlus15V = $diagPlus15V,
+    DiagPlus24V = $diagPlus24V,
+    DiagMotorSpeed = $diagMotorSpeed,
+    DiagBulbWatts = $diagBulbWatts,
+    DiagBulbPowerMa = $diagBulbPowerMa,
+    CalCheckSerialNo = $calCheckSerialNo,
+    StandardizeSlope = $standardizeSlope,
+    StandardizeOffset = $standardizeOffset,
+    MeasurementsJson = $measurementsJson,
+    Comments = $comments
+WHERE Id = $id;
+""";
+
+            // $reportPath is still bound, as empty, when no path is given, because the SQL always
+            // references it; the CASE then keeps the stored ReportPath when the flag is 0.
+            var replaceReportPath = !string.IsNullOrWhiteSpace(reportPath);
+            BindWorksheet(
+                command,
+                data,
+                replaceReportPath ? reportPath!.Trim() : string.Empty);
+            command.Parameters.AddWithValue("$replaceReportPath", replaceReportPath ? 1 : 0);
+
+            command.Parameters.AddWithValue("$id", id);
+
+            // Zero affected rows means no row has this Id. This throws, unlike the Try methods,
+            // which report through an error string.
+            if (command.ExecuteNonQuery() == 0)
+            {
+                throw new InvalidOperationException("Log entry not found.");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Binds every parameter used by both the INSERT and the UPDATE text, so the parameter names
+    /// must match both SQL statements. Update adds $replaceReportPath and $id afterwards.
+    /// </summary>
+    private static void BindWorksheet(
+        SqliteCommand command,
+        ProductionWorksheetReportData data,
+        string reportPath)
+    {
+        // The "O" round-trip format writes UTC text ending in Z, which ParseSavedAt reads back
+        // with RoundtripKind.
+        Add(command, "$savedAtUtc", DateTime.UtcNow.ToString("O"));
+        Add(command, "$reportPath", reportPath);
+        // The label comes from the current session at save time, so after an Update it names
+        // whoever saved last.
+        Add(command, "$loggedInUser", AuthSession.Current.AccountLabel);
+        Add(command, "$customer", data.Customer);
+        Add(command, "$unitDate", data.Date);
+        Add(command, "$model", data.Model);
+        Add(command, "$serialNo", data.SerialNo);
+        Add(command, "$salesJobRef", data.SalesJobRef);
+        Add(command, "$destination", data.Destination);
+        Add(command, "$application", data.Application);
+        Add(command, "$sensorFirmware", data.SensorFirmware);
+        Add(command, "$sensorPcbSerial", data.SensorPcbSerial);
+        Add(command, "$sensorBoardType", data.SensorBoardType);
+        Add(command, "$hmiFirmware", data.HmiFirmware);
+        Add(command, "$hmiPcbSerial", data.HmiPcbSerial);
+        Add(command, "$hmiBoardType", data.HmiBoardType);
+        Add(command, "$hmiDisplay", data.HmiDisplay);
+        Add(command, "$detectorManufacturer", data.DetectorManufacturer);
+        Add(command, "$detectorSerialNo", data.DetectorSerialNo);
+        Add(command, "$fieldbusType", data.FieldbusType);
+        Add(command, "$fieldbusIpAddress", data.FieldbusIpAddress);
+        Add(command, "$fieldbusSubnet", data.FieldbusSubnet);
+        Add(command, "$fieldbusDhcp", data.FieldbusDhcp);
+        Add(command, "$fieldbusModuleSerial", data.FieldbusModuleSerial);
+        Add(command, "$fieldbusFirmware", data.FieldbusFirmware);
+        Add(command, "$fieldbusPcbSerial", data.FieldbusPcbSerial);
+        Add(command, "$motorManufacturer", data.MotorManufacturer);
+        Add(command, "$enclosure", data.Enclosure);
+        Add(command, "$tempProbeFitted", data.TempProbeFitted);
+        Add(command, "$filter1", data.Filter1Wavelength);
+        Add(command, "$filter2", data.Filter2Wavelength);
+        Add(command, "$filter3", data.Filter3Wavelength);
+        Add(command, "$filter4", data.Filter4Wavelength);
+        Add(command, "$filter5", data.Filter5Wavelength);
+        Add(command, "$filter6", data.Filter6Wavelength);
+        Add(command, "$diagPlus5V", data.DiagPlus5V);
+        Add(command, "$diagPlus15V", data.DiagPlus15V);
+        Add(command, "$diagPlus24V", data.DiagPlus24V);
+        Add(command, "$diagMotorSpeed", data.DiagMotorSpeed);
+        Add(command, "$diagBulbWatts", data.DiagBulbWatts);
+        Add(command, "$diagBulbPowerMa", data.DiagBulbPowerMa);
+        Add(command, "$calCheckSerialNo", data.CalCheckSerialNo);
+        Add(command, "$standardizeSlope", data.StandardizeSlope);
+        Add(command, "$standardizeOffset", data.StandardizeOffset);
+        // Stored as a JSON array. If Measurements is null, the serializer writes "null", and
+        // TryGetLog turns that back into an empty list.
+        var measurementsJson = JsonSerializer.Serialize(data.Measurements);
+        Add(command, "$measurementsJson", measurementsJson);
+        Add(command, "$comments", data.Comments);
+    }
+
+    /// <summary>
+    /// Returns the newest rows first by autoincrement Id, at most limit rows; SQLite treats a
+    /// negative LIMIT as no limit.
     /// </summary>
     public static IReadOnlyList<ProductionLogListItem> GetRecentLogs(int limit = 500)
     {
         lock (SyncRoot)
         {
-            // Reading never creates a database: with no folder configured or no file yet, the list
-            // is simply empty.
-            if (GetDatabasePath() is not { } dbPath || !File.Exists(dbPath))
+            var path = GetDatabasePath();
+            // This check comes before OpenConnection, which would create the file
+            // (ReadWriteCreate) or throw when no folder is set. Listing with no database therefore
+            // returns an empty result.
+            if (path == null || !File.Exists(path))
+            {
                 return Array.Empty<ProductionLogListItem>();
+            }
 
             using var connection = OpenConnection();
             EnsureSchema(connection);
@@ -146,18 +303,20 @@ INSERT INTO ProductionLogs (
             using var command = connection.CreateCommand();
             command.CommandText = """
 SELECT Id, SavedAtUtc, Customer, UnitDate, Model, SerialNo,
-       SalesJobRef, Destination, Application, ReportPath, LoggedInUser
+       SalesJobRef, Destination, Application, ReportPath, LoggedInUser,
+       SensorFirmware
 FROM ProductionLogs
 ORDER BY Id DESC
 LIMIT $limit;
 """;
-            // A zero limit returns nothing; a negative limit means no limit in SQLite.
             command.Parameters.AddWithValue("$limit", limit);
 
             var list = new List<ProductionLogListItem>();
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {
+                // Ordinals follow the SELECT column order, so adding a column means changing both
+                // places. SavedAtUtc skips the null check because the column is NOT NULL.
                 list.Add(new ProductionLogListItem
                 {
                     Id = reader.GetInt64(0),
@@ -171,6 +330,7 @@ LIMIT $limit;
                     Application = reader.IsDBNull(8) ? string.Empty : reader.GetString(8),
                     ReportPath = reader.IsDBNull(9) ? string.Empty : reader.GetString(9),
                     LoggedInUser = reader.IsDBNull(10) ? string.Empty : reader.GetString(10),
+                    SensorFirmware = reader.IsDBNull(11) ? string.Empty : reader.GetString(11),
                 });
             }
 
@@ -179,18 +339,24 @@ LIMIT $limit;
     }
 
     /// <summary>
-    /// Never throws: every failure, including a missing folder, becomes false with a message in
-    /// error and data left null.
+    /// Returns false with a message instead of throwing. Any exception, including the one
+    /// OpenConnection throws for a missing folder, becomes the error text, and data stays null.
     /// </summary>
-    public static bool TryGetLog(long id, out ProductionWorksheetReportData? data, out string? error)
+    public static bool TryGetLog(
+        long id,
+        out ProductionWorksheetReportData? data,
+        out string? error)
     {
+        // data is set before anything can fail so the out parameter has a value on every return
+        // path; error is set on each path below.
         data = null;
 
         lock (SyncRoot)
         {
             try
             {
-                if (GetDatabasePath() is not { } dbPath || !File.Exists(dbPath))
+                var path = GetDatabasePath();
+                if (path == null || !File.Exists(path))
                 {
                     error = "Database not found.";
                     return false;
@@ -213,7 +379,7 @@ SELECT Customer, UnitDate, Model, SerialNo, SalesJobRef, Destination, Applicatio
        DiagPlus5V, DiagPlus15V, DiagPlus24V,
        DiagMotorSpeed, DiagBulbWatts, DiagBulbPowerMa,
        CalCheckSerialNo, StandardizeSlope, StandardizeOffset,
-       MeasurementsJson
+       MeasurementsJson, Comments
 FROM ProductionLogs
 WHERE Id = $id;
 """;
@@ -226,23 +392,28 @@ WHERE Id = $id;
                     return false;
                 }
 
-                // Ordinal 42 must stay in step with MeasurementsJson being last in the SELECT;
-                // adding a column before it shifts every index below.
-                var measurementsJson = reader.IsDBNull(42) ? "[]" : reader.GetString(42);
+                // Read by name rather than position. A NULL is treated as an empty JSON array.
+                var measurementsJsonOrdinal = reader.GetOrdinal("MeasurementsJson");
+                var measurementsJson = reader.IsDBNull(measurementsJsonOrdinal)
+                    ? "[]"
+                    : reader.GetString(measurementsJsonOrdinal);
+
                 List<ProductionWorksheetMeasurementRow> measurements;
-                // A malformed JSON value yields no measurements instead of failing the whole
-                // reopen.
+                // Malformed JSON gives an empty list, so the rest of the worksheet still loads;
+                // the text "null" deserializes to null and also becomes an empty list.
                 try
                 {
-                    measurements = System.Text.Json.JsonSerializer.Deserialize<List<ProductionWorksheetMeasurementRow>>(measurementsJson)
-                                    ?? new List<ProductionWorksheetMeasurementRow>();
+                    measurements = JsonSerializer.Deserialize<List<ProductionWorksheetMeasurementRow>>(
+                            measurementsJson) ??
+                        new List<ProductionWorksheetMeasurementRow>();
                 }
-                catch (System.Text.Json.JsonException)
+                catch (JsonException)
                 {
                     measurements = new List<ProductionWorksheetMeasurementRow>();
                 }
 
-                // Ordinals 0 to 41 follow the SELECT column order exactly; reorder both together.
+                // Ordinals 0 to 40 follow the SELECT list; MeasurementsJson (41) and Comments (42)
+                // are read by name.
                 data = new ProductionWorksheetReportData
                 {
                     Customer = ReadString(reader, 0),
@@ -286,8 +457,10 @@ WHERE Id = $id;
                     CalCheckSerialNo = ReadString(reader, 38),
                     StandardizeSlope = ReadString(reader, 39),
                     StandardizeOffset = ReadString(reader, 40),
-                    Measurements = measurements
+                    Measurements = measurements,
+                    Comments = ReadOptionalString(reader, "Comments"),
                 };
+
                 error = null;
                 return true;
             }
@@ -300,8 +473,9 @@ WHERE Id = $id;
     }
 
     /// <summary>
-    /// Deleting removes the row first and the report files only after the row is confirmed gone, so
-    /// a missing entry never touches files.
+    /// Reads the stored report path, deletes the row, and only then removes files. A missing row
+    /// therefore leaves the disk untouched, while a file-deletion exception returns false after the
+    /// row is already gone.
     /// </summary>
     public static bool TryDeleteLog(long id, out string? error)
     {
@@ -309,7 +483,8 @@ WHERE Id = $id;
         {
             try
             {
-                if (GetDatabasePath() is not { } dbPath || !File.Exists(dbPath))
+                var path = GetDatabasePath();
+                if (path == null || !File.Exists(path))
                 {
                     error = "Database not found.";
                     return false;
@@ -321,28 +496,29 @@ WHERE Id = $id;
                 string? reportPath;
                 using (var pathCommand = connection.CreateCommand())
                 {
-                    pathCommand.CommandText = "SELECT ReportPath FROM ProductionLogs WHERE Id = $id;";
+                    pathCommand.CommandText =
+                        "SELECT ReportPath FROM ProductionLogs WHERE Id = $id;";
                     pathCommand.Parameters.AddWithValue("$id", id);
-                    // A missing row gives null here; the delete below then reports "Log entry not
-                    // found."
+                    // ExecuteScalar returns null when no row matches, so reportPath is null and
+                    // the DELETE below reports the entry as not found.
                     reportPath = pathCommand.ExecuteScalar() as string;
                 }
 
-                using (var deleteCommand = connection.CreateCommand())
+                using (var delete = connection.CreateCommand())
                 {
-                    deleteCommand.CommandText = "DELETE FROM ProductionLogs WHERE Id = $id;";
-                    deleteCommand.Parameters.AddWithValue("$id", id);
-                    if (deleteCommand.ExecuteNonQuery() == 0)
+                    delete.CommandText = "DELETE FROM ProductionLogs WHERE Id = $id;";
+                    delete.Parameters.AddWithValue("$id", id);
+                    if (delete.ExecuteNonQuery() == 0)
                     {
                         error = "Log entry not found.";
                         return false;
                     }
                 }
 
-                // If file deletion throws, the row is already gone and the error is still returned
-                // as a failure.
                 if (!string.IsNullOrWhiteSpace(reportPath))
+                {
                     DeleteReportFiles(reportPath);
+                }
 
                 error = null;
                 return true;
@@ -356,42 +532,49 @@ WHERE Id = $id;
     }
 
     /// <summary>
-    /// Removes the stored report and its PDF counterpart; files already absent are skipped
-    /// silently.
+    /// Removes the DOCX and the PDF whose path the converter derives from it. Each file is deleted
+    /// only if present, so missing files are not errors.
     /// </summary>
     private static void DeleteReportFiles(string reportPath)
     {
         if (File.Exists(reportPath))
+        {
             File.Delete(reportPath);
+        }
 
         var pdfPath = ProductionWorksheetPdfConverter.GetPdfPathForDocx(reportPath);
         if (File.Exists(pdfPath))
+        {
             File.Delete(pdfPath);
+        }
     }
 
+    /// <summary>
+    /// Throws when no test-data folder is set, and otherwise creates the folder and, through
+    /// ReadWriteCreate, the database file. The caller owns and disposes the opened connection.
+    /// </summary>
     private static SqliteConnection OpenConnection()
     {
-        // Every store operation that reaches here needs a configured folder; the message tells the
-        // user where to set it.
-        var dataDir = ProductionDataStore.GetExplorerDirectoryPath()
-                      ?? throw new InvalidOperationException("Set the test data folder in Production → Settings first.");
+        var folder = ProductionDataStore.GetExplorerDirectoryPath()
+            ?? throw new InvalidOperationException("Set the test data folder in Production → Settings first.");
 
-        // Created on demand so a freshly chosen folder that does not exist yet still works.
-        Directory.CreateDirectory(dataDir);
-        var dbPath = Path.Combine(dataDir, DatabaseFileName);
-        var connection = new SqliteConnection(
-            new SqliteConnectionStringBuilder
-            {
-                DataSource = dbPath,
-                Mode = SqliteOpenMode.ReadWriteCreate,
-            }.ToString());
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, DatabaseFileName);
+
+        var builder = new SqliteConnectionStringBuilder
+        {
+            DataSource = path,
+            Mode = SqliteOpenMode.ReadWriteCreate,
+        };
+
+        var connection = new SqliteConnection(builder.ToString());
         connection.Open();
         return connection;
     }
 
     /// <summary>
-    /// Runs on every open so older databases gain columns added later; CREATE leaves an existing
-    /// table untouched.
+    /// Creates the full table when absent. It then adds three columns to a table that exists
+    /// without them, and existing rows take each column's default.
     /// </summary>
     private static void EnsureSchema(SqliteConnection connection)
     {
@@ -443,47 +626,64 @@ CREATE TABLE IF NOT EXISTS ProductionLogs (
     CalCheckSerialNo TEXT NOT NULL DEFAULT '',
     StandardizeSlope TEXT NOT NULL DEFAULT '',
     StandardizeOffset TEXT NOT NULL DEFAULT '',
-    MeasurementsJson TEXT NOT NULL DEFAULT '[]'
+    MeasurementsJson TEXT NOT NULL DEFAULT '[]',
+    Comments TEXT NOT NULL DEFAULT ''
 );
 """;
         create.ExecuteNonQuery();
-        // These two columns were not in every table layout, so they are added if absent; NOT NULL
-        // needs the default for existing rows.
+        // SQLite allows ADD COLUMN with NOT NULL only when a non-null default is given; existing
+        // rows get '[]' here and '' for the next two.
         EnsureColumn(connection, "MeasurementsJson", "TEXT NOT NULL DEFAULT '[]'");
         EnsureColumn(connection, "LoggedInUser", "TEXT NOT NULL DEFAULT ''");
+        EnsureColumn(connection, "Comments", "TEXT NOT NULL DEFAULT ''");
     }
 
-    /// <summary>
-    /// Column names are spliced into SQL text, so only fixed names from this class may be passed.
-    /// </summary>
-    private static void EnsureColumn(SqliteConnection connection, string columnName, string definition)
+    private static void EnsureColumn(
+        SqliteConnection connection,
+        string columnName,
+        string definition)
     {
-        using var check = connection.CreateCommand();
-        check.CommandText = "PRAGMA table_info(ProductionLogs);";
-        using var reader = check.ExecuteReader();
-        while (reader.Read())
+        using (var probe = connection.CreateCommand())
         {
-            if (string.Equals(reader.GetString(1), columnName, StringComparison.OrdinalIgnoreCase))
-                return;
+            probe.CommandText = "PRAGMA table_info(ProductionLogs);";
+            using var reader = probe.ExecuteReader();
+            while (reader.Read())
+            {
+                if (string.Equals(reader.GetString(1), columnName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return;
+                }
+            }
         }
 
         using var alter = connection.CreateCommand();
+        // DDL cannot take parameters, so the name and definition are spliced into the SQL text;
+        // callers pass only constants.
         alter.CommandText = $"ALTER TABLE ProductionLogs ADD COLUMN {columnName} {definition};";
         alter.ExecuteNonQuery();
     }
 
-    /// <summary>
-    /// Null values are stored as empty strings to satisfy the NOT NULL columns.
-    /// </summary>
-    private static void Add(SqliteCommand command, string name, string value) =>
+    private static void Add(SqliteCommand command, string name, string value)
+    {
+        // Null becomes an empty string, so NOT NULL columns never receive a null parameter.
         command.Parameters.AddWithValue(name, value ?? string.Empty);
+    }
 
+    /// <summary>
+    /// A NULL value reads as an empty string.
+    /// </summary>
     private static string ReadString(SqliteDataReader reader, int ordinal) =>
         reader.IsDBNull(ordinal) ? string.Empty : reader.GetString(ordinal);
 
+    private static string ReadOptionalString(SqliteDataReader reader, string columnName)
+    {
+        var ordinal = reader.GetOrdinal(columnName);
+        return reader.IsDBNull(ordinal) ? string.Empty : reader.GetString(ordinal);
+    }
+
     /// <summary>
-    /// An unparseable timestamp falls back to the current local time rather than failing the
-    /// listing.
+    /// RoundtripKind keeps the trailing Z as UTC so ToLocalTime shifts it. Text that does not parse
+    /// falls back to the current local time, so that row shows as saved now.
     /// </summary>
     private static DateTime ParseSavedAt(string value) =>
         DateTime.TryParse(value, null, System.Globalization.DateTimeStyles.RoundtripKind, out var parsed)

@@ -1,71 +1,92 @@
+/*
+ * Remembers the production test-data folder in a JSON file under the user's application-data
+ * folder. The file is read once, on first use, into a cached static instance. Current returns a
+ * copy, so callers cannot change the cache. SetTestDataFolder updates the cache and rewrites the
+ * whole file inside the lock. A missing, unreadable or malformed file yields default settings.
+ */
+using System;
 using System.IO;
 using System.Text.Json;
 
 namespace BriveRen.Services;
 
+/// <summary>
+/// Persistent settings for the Production page.
+/// </summary>
 public sealed class ProductionSettings
 {
+    /// <summary>
+    /// Folder used for production test-data files.
+    /// </summary>
     public string TestDataFolder { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// Saves and loads <see cref="ProductionSettings"/> under %AppData%\BriveRen\production-settings.json.
+/// Thread-safe; caches the loaded settings in memory.
+/// </summary>
 public static class ProductionSettingsStore
 {
-    /// <summary>
-    /// Indented so the settings file stays readable if edited by hand.
-    /// </summary>
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+
     private static readonly string StoreDirectory = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "BriveRen");
+
     private static readonly string StorePath = Path.Combine(StoreDirectory, "production-settings.json");
     private static readonly object SyncRoot = new();
+
+    /// <summary>
+    /// Cache and load flag, guarded by SyncRoot.
+    /// </summary>
     private static ProductionSettings _settings = new();
     private static bool _loaded;
 
-    /// <summary>
-    /// Returns a copy, so callers cannot change the cached settings without going through
-    /// SetTestDataFolder.
-    /// </summary>
     public static ProductionSettings Current
     {
         get
         {
             EnsureLoaded();
             lock (SyncRoot)
-                return new ProductionSettings { TestDataFolder = _settings.TestDataFolder };
+            {
+                return new ProductionSettings
+                {
+                    TestDataFolder = _settings.TestDataFolder,
+                };
+            }
         }
     }
 
-    /// <summary>
-    /// Saved to disk immediately; a write failure throws to the caller after the in-memory value
-    /// has already changed.
-    /// </summary>
     public static void SetTestDataFolder(string folder)
     {
         EnsureLoaded();
         lock (SyncRoot)
         {
+            // Stored trimmed; a null folder throws here. If the write below fails, the cache
+            // already holds the new value.
             _settings.TestDataFolder = folder.Trim();
             SaveUnlocked();
         }
     }
 
-    /// <summary>
-    /// Loads once per process; an unreadable or invalid file falls back to defaults with an empty
-    /// folder.
-    /// </summary>
     private static void EnsureLoaded()
     {
         lock (SyncRoot)
         {
-            if (_loaded) return;
+            // Set even when reading failed, so a bad file is not retried and defaults stay in use
+            // until the next save overwrites it.
+            if (_loaded)
+            {
+                return;
+            }
 
             if (File.Exists(StorePath))
             {
                 try
                 {
-                    _settings = JsonSerializer.Deserialize<ProductionSettings>(File.ReadAllText(StorePath), JsonOptions)
-                                ?? new ProductionSettings();
+                    var json = File.ReadAllText(StorePath);
+                    _settings = JsonSerializer.Deserialize<ProductionSettings>(json, JsonOptions)
+                        ?? new ProductionSettings();
                 }
                 catch (IOException)
                 {
@@ -82,7 +103,8 @@ public static class ProductionSettingsStore
     }
 
     /// <summary>
-    /// Caller must hold SyncRoot.
+    /// The caller must hold SyncRoot. The directory is created on demand, and write errors
+    /// propagate to the caller.
     /// </summary>
     private static void SaveUnlocked()
     {

@@ -9,6 +9,7 @@
  */
 namespace BriveRen.Services;
 
+using System.IO;
 using BriveRen.Transport.AsciiRrv;
 
 /// <summary>QI100/QN100 probe boot (<c>X1</c>), erase app flash (<c>X2</c>), and program <c>.s19</c> over the ASCII channel.</summary>

@@ -5,6 +5,8 @@
  * for product prefixes. The identity helpers cut a version before its first " v" and sort it into
  * the QI100 or QN100 line, which the match, default boot version and target checks build on.
  */
+using System.IO;
+
 namespace BriveRen.Services;
 
 /// <summary>Reads the version string from the application bank of an S-record image (<c>0xEFD0</c>).</summary>
@@ -378,6 +380,3 @@ public static class Qi100FirmwareVersion
     private static readonly byte[] QnVersMarker = System.Text.Encoding.ASCII.GetBytes("QN100 v");
     private static readonly byte[] QnVersMarkerLegacy = System.Text.Encoding.ASCII.GetBytes("QN-100 v");
 }
-
-/// <summary>HMI pass-through bridge enabled before <c>X1</c> on port 10001.</summary>
-public readonly record struct Qi100PassThroughBridgeOptions(int TcpComIndex, int SensorComIndex);

@@ -12,4 +12,5 @@ public sealed class SensorMeasurementPanel
     public string ValueText { get; init; } = "—";
     public SensorAlarmLimits Limits { get; init; }
     public bool IsVisible { get; init; }
+    public bool DryBasisEnabled { get; init; }
 }

@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 
 namespace BriveRen.Services;
 
-public static class SensorMetadataLoader
+public static partial class SensorMetadataLoader
 {
     /// <summary>
     /// Products are loaded before the alarm limits because LoadAlarmLimitsAsync uses the product
@@ -158,110 +158,6 @@ public static class SensorMetadataLoader
         DeviceProfile profile,
         CancellationToken cancellationToken = default) =>
         ReadByteAsync(connection, SensorCommandHelper.GetSensorObjectType(profile), "cinx", cancellationToken);
-
-    /// <summary>
-    /// Uses SensorCommandHelper.FormatSensorCommand rather than FormatObjectCommand to build "cinx
-    /// n". The parsed payload is discarded.
-    /// </summary>
-    public static async Task SelectProductAsync(
-        DeviceConnection connection,
-        DeviceProfile profile,
-        int productIndex,
-        CancellationToken cancellationToken = default)
-    {
-        var commandObjectType = SensorCommandHelper.FormatSensorCommand(profile, $"cinx {productIndex}");
-        AsciiProtocol.ParseSimpleResponse(await connection.SendCommandAsync(commandObjectType, cancellationToken));
-    }
-
-    /// <summary>
-    /// Steps run in this order: validate the name, check the count is below 64, send newcal,
-    /// re-read the count, then name and select the new product. For example, a count of 3 before
-    /// and 4 after gives new index 3. If the count does not rise by exactly one, it throws before
-    /// anything is named or selected. If a later step fails, the created product stays unnamed and
-    /// unselected.
-    /// </summary>
-    public static async Task<int> AddProductAsync(
-        DeviceConnection connection,
-        DeviceProfile profile,
-        string name,
-        CancellationToken cancellationToken = default)
-    {
-        if (string.IsNullOrWhiteSpace(name))
-            throw new InvalidOperationException("Product name cannot be empty.");
-
-        var objectType = SensorCommandHelper.GetSensorObjectType(profile);
-        var countBefore = await ReadByteAsync(connection, objectType, "ccnt", cancellationToken);
-        // An unparsable count reads as 0 and therefore passes this check.
-        if (countBefore >= 64)
-            throw new InvalidOperationException("The sensor already has the maximum number of products.");
-
-        await WriteCommandAsync(connection, objectType, "newcal", cancellationToken);
-
-        var countAfter = await ReadByteAsync(connection, objectType, "ccnt", cancellationToken);
-        if (countAfter != countBefore + 1)
-            throw new InvalidOperationException("The sensor did not create a new product. Check that the connected firmware supports newcal.");
-
-        var newIndex = countAfter - 1;
-
-        await SensorCalibrationLoader.WriteCalNameAsync(connection, profile, newIndex, name.Trim(), cancellationToken);
-        await SelectProductAsync(connection, profile, newIndex, cancellationToken);
-
-        return newIndex;
-    }
-
-    /// <summary>
-    /// Sends a command that returns no value. The reply is parsed and its payload is ignored.
-    /// </summary>
-    private static async Task WriteCommandAsync(DeviceConnection connection, byte? objectType, string command, CancellationToken cancellationToken)
-    {
-        var fullCommand = AsciiProtocol.FormatObjectCommand(objectType, command);
-        AsciiProtocol.ParseSimpleResponse(await connection.SendCommandAsync(fullCommand, cancellationToken));
-    }
-
-    /// <summary>
-    /// Non-QiHmi profiles always get 2. For QiHmi, only a reply of 1 to 3 is used. A reply of "4",
-    /// a non-number or any exception all fall back to 2.
-    /// </summary>
-    public static async Task<int> LoadDecimalPrecisionAsync(
-        DeviceConnection connection,
-        DeviceProfile profile,
-        CancellationToken cancellationToken = default)
-    {
-        if (!profile.IsQiHmi)
-        {
-            return 2;
-        }
-
-        try
-        {
-            var response = await connection.SendCommandAsync("decprc", cancellationToken);
-            var payload = AsciiProtocol.ParseSimpleResponse(response);
-            if (int.TryParse(payload, NumberStyles.Integer, CultureInfo.InvariantCulture, out var precision) &&
-                precision is >= 1 and <= 3)
-            {
-                return precision;
-            }
-        }
-        catch
-        {
-        }
-
-        return 2;
-    }
-
-    /// <summary>
-    /// Clamps before sending, so 0 is written as 1 and 5 as 3. The command has no object type
-    /// prefix and no profile check.
-    /// </summary>
-    public static async Task WriteDecimalPrecisionAsync(
-        DeviceConnection connection,
-        int value,
-        CancellationToken cancellationToken = default)
-    {
-        var clamped = Math.Clamp(value, 1, 3);
-        var response = await connection.SendCommandAsync($"decprc {clamped}", cancellationToken);
-        AsciiProtocol.ParseSimpleResponse(response);
-    }
 
     /// <summary>
     /// Bits 0 to 3 map to channels 0 to 3, and higher bits are ignored. For example, 0x09 gives
