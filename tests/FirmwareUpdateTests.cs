@@ -98,6 +98,7 @@ public sealed class FirmwareUpdateTests : IDisposable
         if (throughBridge)
             await Qi100HmiPassThroughBridge.EnableAsync(connection, default);
         await Assert.ThrowsAsync<IOException>(() => connection.SendCommandAsync("boot", skipAck: true));
+        Assert.False(connection.IsConnected);
     }
 
     private sealed class Collect(List<Qi100ProgramProgress> reports) : IProgress<Qi100ProgramProgress>
