@@ -623,11 +623,24 @@ public partial class FirmwareUpdateWindow : Window
 
         if (usePassThrough)
         {
-            await Qi100HmiPassThroughBridge.EnableAsync(
-                appConnection,
-                CancellationToken.None,
-                _firmwareTarget.PassThroughTcpComIndex,
-                _firmwareTarget.PassThroughSensorComIndex);
+            try
+            {
+                await Qi100HmiPassThroughBridge.EnableAsync(
+                    appConnection,
+                    CancellationToken.None,
+                    _firmwareTarget.PassThroughTcpComIndex,
+                    _firmwareTarget.PassThroughSensorComIndex);
+            }
+            catch
+            {
+                // A failed enable still releases an owned command connection.
+                if (ownsAppConnection)
+                {
+                    await appConnection.DisposeAsync();
+                }
+
+                throw;
+            }
 
             var passThroughBootCommand = _firmwareTarget.FormatCommand("boot");
             AppConsole.LogApplication($"Sending boot command (pass-through) to {_ipAddress}: {passThroughBootCommand.TrimEnd('\r', '\n')}");
@@ -797,11 +810,25 @@ public partial class FirmwareUpdateWindow : Window
 
         if (_firmwareTarget.UsePassThroughBridge)
         {
-            await Qi100HmiPassThroughBridge.EnableAsync(
-                appConnection,
-                CancellationToken.None,
-                _firmwareTarget.PassThroughTcpComIndex,
-                _firmwareTarget.PassThroughSensorComIndex);
+            try
+            {
+                await Qi100HmiPassThroughBridge.EnableAsync(
+                    appConnection,
+                    CancellationToken.None,
+                    _firmwareTarget.PassThroughTcpComIndex,
+                    _firmwareTarget.PassThroughSensorComIndex);
+            }
+            catch
+            {
+                // A failed enable still releases an owned command connection.
+                if (ownsAppConnection)
+                {
+                    await appConnection.DisposeAsync();
+                }
+
+                throw;
+            }
+
             // Recorded so that ReleaseManualBootSessionAsync knows it has to disable the bridge
             // when it tears this session down.
             _manualPassThroughActive = true;
@@ -810,8 +837,15 @@ public partial class FirmwareUpdateWindow : Window
         var probe = await Qi100BootloaderClient.ProbeBootLoaderAsync(appConnection, CancellationToken.None, routeObjectType);
         if (!probe.InBootLoader)
         {
-            // An owned connection is closed here because it has not yet been stored in the manual
-            // fields, and no later release would reach it.
+            // The bridge is disabled and an owned connection closed here because neither has yet
+            // been stored in the manual fields, and no later release would reach them. Disabling
+            // sends nothing when no bridge was enabled.
+            await Qi100HmiPassThroughBridge.TryDisableAsync(
+                appConnection,
+                CancellationToken.None,
+                _firmwareTarget.PassThroughTcpComIndex,
+                throughBridge: true);
+            _manualPassThroughActive = false;
             if (ownsAppConnection)
             {
                 await appConnection.DisposeAsync();

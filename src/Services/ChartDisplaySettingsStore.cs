@@ -228,6 +228,10 @@ public static class ChartDisplaySettingsStore
                 {
                     _settings = new ChartDisplaySettings();
                 }
+                catch (UnauthorizedAccessException)
+                {
+                    _settings = new ChartDisplaySettings();
+                }
             }
 
             // These fix-ups run on both loaded and default settings. The file is rewritten only

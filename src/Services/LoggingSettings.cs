@@ -125,6 +125,10 @@ public static class LoggingSettingsStore
                 {
                     _settings = new LoggingSettings();
                 }
+                catch (UnauthorizedAccessException)
+                {
+                    _settings = new LoggingSettings();
+                }
             }
 
             bool shouldSave = false;

@@ -96,6 +96,10 @@ public static class ProductionSettingsStore
                 {
                     _settings = new ProductionSettings();
                 }
+                catch (UnauthorizedAccessException)
+                {
+                    _settings = new ProductionSettings();
+                }
             }
 
             _loaded = true;

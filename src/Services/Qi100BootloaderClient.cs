@@ -104,15 +104,17 @@ public static class Qi100BootloaderClient
 
                 return (connection, bootVersionFromInfo);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex)
             {
                 lastError = ex;
                 // Disposing here means each attempt starts on a new TCP connection and none is
-                // left open when all attempts fail.
+                // left open when all attempts fail or the caller cancels, which ends the retries.
                 if (connection is not null)
                     await connection.DisposeAsync();
 
                 connection = null;
+                if (ex is OperationCanceledException)
+                    throw;
             }
         }
 

@@ -153,6 +153,7 @@ public static class SensorLogWorkbookReader
                     : NumericSheetColumns(headers, timestampColumn);
                 valueColumns = sampleColumnIndices.Select(_ => new List<double>()).ToList();
                 timestamps.Clear();
+                boardRows.Clear();
                 continue;
             }
 
@@ -197,17 +198,23 @@ public static class SensorLogWorkbookReader
                 continue;
             }
 
+            // In board mode a row whose board statistics fail to parse is dropped as well, so
+            // boardRows stays parallel to timestamps and the series values. The fallback board
+            // number is the 1-based position the row takes in boardRows.
+            SensorLogBoardRow? boardRow = null;
+            if (isGatedBoardMode && boardGroups.Count > 0
+                && !TryReadBoardRow(sheet, row, boardGroups, boardRows.Count + 1, out boardRow))
+            {
+                continue;
+            }
+
             timestamps.Add(timestamp);
             for (var i = 0; i < valueColumns.Count; i++)
             {
                 valueColumns[i].Add(rowValues[i]);
             }
 
-            // Board statistics are read only for rows already accepted above. A board row can
-            // still fail its own parse, so boardRows may be shorter than timestamps. The fallback
-            // board number is the 1-based position the row would take in boardRows.
-            if (isGatedBoardMode && boardGroups.Count > 0
-                && TryReadBoardRow(sheet, row, boardGroups, boardRows.Count + 1, out var boardRow))
+            if (boardRow is not null)
             {
                 boardRows.Add(boardRow);
             }

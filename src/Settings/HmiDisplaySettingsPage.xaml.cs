@@ -63,18 +63,25 @@ public partial class HmiDisplaySettingsPage : UserControl, ISensorSettingsAware
             return;
         }
 
+        // A refresh that a rebind or clear overtook while it awaited leaves the fields to the newer
+        // refresh.
+        var session = _session!;
         try
         {
-            var name = await SensorSettingsLoader.ReadIdentifierAsync(_session!.Connection!, _session.Profile);
+            var name = await SensorSettingsLoader.ReadIdentifierAsync(session.Connection!, session.Profile);
+            var precision = await SensorMetadataLoader.LoadDecimalPrecisionAsync(session.Connection!, session.Profile);
+            if (_session != session)
+                return;
+
             _loadedHmiName = name;
-
-            var precision = await SensorMetadataLoader.LoadDecimalPrecisionAsync(_session.Connection!, _session.Profile);
             _loadedDecimalPrecision = precision;
-
             ApplyToFields();
         }
         catch (Exception ex)
         {
+            if (_session != session)
+                return;
+
             ClearDisplay();
             SetFieldsEnabled(false);
             MessageBox.Show(ex.Message, "Display", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -179,15 +186,16 @@ public partial class HmiDisplaySettingsPage : UserControl, ISensorSettingsAware
         if (_loadedDecimalPrecision == newValue)
             return;
 
+        var session = _session;
         _isSavingField = true;
         SetFieldsEnabled(false);
         try
         {
-            await SensorMetadataLoader.WriteDecimalPrecisionAsync(_session.Connection!, newValue);
+            await SensorMetadataLoader.WriteDecimalPrecisionAsync(session.Connection!, newValue);
             // The poller's cached metadata is refreshed before the page reloads, so live readings
             // use the new precision.
-            if (_session.SensorPoller != null)
-                await _session.SensorPoller.RefreshMetadataAsync();
+            if (session.SensorPoller != null)
+                await session.SensorPoller.RefreshMetadataAsync();
             await RefreshPageAsync();
         }
         catch (Exception ex)
