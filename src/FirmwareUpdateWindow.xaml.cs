@@ -623,24 +623,7 @@ public partial class FirmwareUpdateWindow : Window
 
         if (usePassThrough)
         {
-            try
-            {
-                await Qi100HmiPassThroughBridge.EnableAsync(
-                    appConnection,
-                    CancellationToken.None,
-                    _firmwareTarget.PassThroughTcpComIndex,
-                    _firmwareTarget.PassThroughSensorComIndex);
-            }
-            catch
-            {
-                // A failed enable still releases an owned command connection.
-                if (ownsAppConnection)
-                {
-                    await appConnection.DisposeAsync();
-                }
-
-                throw;
-            }
+            await EnablePassThroughAsync(appConnection, ownsAppConnection);
 
             var passThroughBootCommand = _firmwareTarget.FormatCommand("boot");
             AppConsole.LogApplication($"Sending boot command (pass-through) to {_ipAddress}: {passThroughBootCommand.TrimEnd('\r', '\n')}");
@@ -810,25 +793,7 @@ public partial class FirmwareUpdateWindow : Window
 
         if (_firmwareTarget.UsePassThroughBridge)
         {
-            try
-            {
-                await Qi100HmiPassThroughBridge.EnableAsync(
-                    appConnection,
-                    CancellationToken.None,
-                    _firmwareTarget.PassThroughTcpComIndex,
-                    _firmwareTarget.PassThroughSensorComIndex);
-            }
-            catch
-            {
-                // A failed enable still releases an owned command connection.
-                if (ownsAppConnection)
-                {
-                    await appConnection.DisposeAsync();
-                }
-
-                throw;
-            }
-
+            await EnablePassThroughAsync(appConnection, ownsAppConnection);
             // Recorded so that ReleaseManualBootSessionAsync knows it has to disable the bridge
             // when it tears this session down.
             _manualPassThroughActive = true;
@@ -1137,6 +1102,31 @@ public partial class FirmwareUpdateWindow : Window
         {
             AppConsole.LogApplication($"Resume comms after boot failed: {ex.Message}");
             SettingsPollingState.SetPaused(false);
+        }
+    }
+
+    /// <summary>
+    /// Enables the target's bridge on a command connection; a failed enable still releases an owned
+    /// connection.
+    /// </summary>
+    private async Task EnablePassThroughAsync(DeviceConnection connection, bool ownsConnection)
+    {
+        try
+        {
+            await Qi100HmiPassThroughBridge.EnableAsync(
+                connection,
+                CancellationToken.None,
+                _firmwareTarget!.PassThroughTcpComIndex,
+                _firmwareTarget.PassThroughSensorComIndex);
+        }
+        catch
+        {
+            if (ownsConnection)
+            {
+                await connection.DisposeAsync();
+            }
+
+            throw;
         }
     }
 
