@@ -842,7 +842,7 @@ public partial class FirmwareUpdateWindow : Window
             await Qi100HmiPassThroughBridge.TryDisableAsync(
                 _manualBootConnection,
                 CancellationToken.None,
-                _firmwareTarget?.PassThroughTcpComIndex ?? 0,
+                _firmwareTarget?.PassThroughTcpComIndex ?? Qi100HmiPassThroughBridge.DefaultTcpComIndex,
                 throughBridge: true);
         }
 
@@ -1143,7 +1143,7 @@ public partial class FirmwareUpdateWindow : Window
         }
 
         var connection = new DeviceConnection();
-        await connection.ConnectAsync(_ipAddress, 10001, default);
+        await connection.ConnectAsync(_ipAddress, AsciiProtocol.DefaultPort, default);
         return (connection, true);
     }
 

@@ -217,7 +217,7 @@ public static class DriftMonitorExcelExporter
         // where the chart would go, and no image is added.
         if (samples.Count < 2)
         {
-            var placeholder = sheet.Cell(5, 1);
+            var placeholder = sheet.Cell(ChartAnchorRow, 1);
             placeholder.Value = "Not enough samples to graph yet (need at least 2).";
             placeholder.Style.Font.FontColor = MutedTextColor;
             return;

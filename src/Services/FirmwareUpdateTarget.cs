@@ -14,7 +14,7 @@ public sealed class FirmwareUpdateTarget
     /// <summary>
     /// Defaults to 4 unless set by an initializer, while the TCP index defaults to 0.
     /// </summary>
-    public int PassThroughSensorComIndex { get; init; } = 4;
+    public int PassThroughSensorComIndex { get; init; } = Qi100HmiPassThroughBridge.DefaultSensorComIndex;
     public required string DisplayName { get; init; }
     public required string DeviceTypeLabel { get; init; }
     public string? FirmwareVersion { get; init; }

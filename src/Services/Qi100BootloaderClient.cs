@@ -43,10 +43,10 @@ public static class Qi100BootloaderClient
             DeviceConnection? connection = null;
             try
             {
-                AppConsole.LogApplication($"Boot verify: TCP connect to {ipAddress}:{10001} (after {delayMs} ms wait).");
+                AppConsole.LogApplication($"Boot verify: TCP connect to {ipAddress}:{AsciiProtocol.DefaultPort} (after {delayMs} ms wait).");
 
                 connection = new DeviceConnection();
-                await connection.ConnectAsync(ipAddress, 10001, cancellationToken);
+                await connection.ConnectAsync(ipAddress, AsciiProtocol.DefaultPort, cancellationToken);
 
                 // The bridge is set up on the fresh connection before any probe, so the X1 and
                 // info commands below travel through it.

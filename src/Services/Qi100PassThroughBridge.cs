@@ -12,7 +12,9 @@ using System.Threading.Tasks;
 namespace BriveRen.Services;
 
 /// <summary>Device default uses 0 and 4.</summary>
-public sealed record Qi100PassThroughBridgeOptions(int TcpComIndex = 0, int SensorComIndex = 4);
+public sealed record Qi100PassThroughBridgeOptions(
+    int TcpComIndex = Qi100HmiPassThroughBridge.DefaultTcpComIndex,
+    int SensorComIndex = Qi100HmiPassThroughBridge.DefaultSensorComIndex);
 
 /// <summary>
 /// Console <c>ptmode</c> transparent bridge for the Windows HMI only.
