@@ -53,7 +53,7 @@ public static class Qi100HmiPassThroughBridge
     {
         var cmdLine = FormatEnableCommand(tcpComIndex, sensorComIndex);
         // Console usually returns an empty line or a prompt; anything else is logged.
-        var raw = await connection.SendCommandAsync(cmdLine, cancellationToken, skipAck: false, respFullTimeoutMs: null);
+        var raw = await connection.SendCommandAsync(cmdLine, cancellationToken, skipAck: false);
         // Only trailing CR and LF are removed, so a reply of "> " keeps its trailing space and
         // does not match the lone ">" case.
         var trimmed = raw.TrimEnd('\r', '\n');
@@ -89,7 +89,7 @@ public static class Qi100HmiPassThroughBridge
         {
             var line = throughBridge ? FormatDisableThroughBridge(tcpComIndex) : FormatDisableFromCommandPort(tcpComIndex);
             // CLI may not respond after auto-disable; response timeout is not fatal for close.
-            await connection.SendCommandAsync(line, cancellationToken, skipAck: false, respFullTimeoutMs: 3000);
+            await connection.SendCommandAsync(line, cancellationToken, skipAck: false, commandTimeoutMs: DeviceConnection.DefaultCommandTimeoutMs);
             // This path is the only one that returns true.
             connection.PassThroughBridgeActive = false;
             connection.SkipStandalonePromptLines = false;
