@@ -128,7 +128,7 @@ public partial class FirmwareUpdateWindow : Window
 
         if (target == null || !target.IsSupported)
         {
-            TargetDeviceNameText.Text = BriveRen.Localization.Loc.Get("NoDeviceSelected");
+            TargetDeviceNameText.Text = Loc.Get("NoDeviceSelected");
             TargetDeviceAddressText.Text = "\u2014";
             TargetDeviceFirmwareText.Text = "\u2014";
             TargetDeviceConnectionText.Text = "\u2014";
@@ -166,7 +166,7 @@ public partial class FirmwareUpdateWindow : Window
         {
             if (!string.IsNullOrWhiteSpace(target.GatewayDeviceName))
             {
-                return Loc.Format("FirmwareUpdateGatewayConnection", target.IpAddress, target.GatewayDeviceName!);
+                return Loc.Format("FirmwareUpdateGatewayConnection", target.IpAddress, target.GatewayDeviceName);
             }
 
             return Loc.Format("FirmwareUpdateDirectConnection", target.IpAddress) + " · " + Loc.Get("Connected");
@@ -174,7 +174,7 @@ public partial class FirmwareUpdateWindow : Window
 
         if (!string.IsNullOrWhiteSpace(target.GatewayDeviceName))
         {
-            return Loc.Format("FirmwareUpdateGatewayConnection", target.IpAddress, target.GatewayDeviceName!) + " · " + Loc.Get("FirmwareUpdateConnectOnStart");
+            return Loc.Format("FirmwareUpdateGatewayConnection", target.IpAddress, target.GatewayDeviceName) + " · " + Loc.Get("FirmwareUpdateConnectOnStart");
         }
 
         return Loc.Format("FirmwareUpdateDirectConnection", target.IpAddress) + " · " + Loc.Get("FirmwareUpdateConnectOnStart");
@@ -256,7 +256,7 @@ public partial class FirmwareUpdateWindow : Window
             // The file is read a second time only to get the error text, and the version result is
             // discarded. When no error text comes back, the pending message is used as the detail.
             _ = Qi100FirmwareVersion.TryReadVerStringFromS19(_selectedFirmwarePath, out _, out var s19Error);
-            var detail = string.IsNullOrWhiteSpace(s19Error) ? Loc.Get("FirmwareCompatibilityPending") : s19Error!;
+            var detail = string.IsNullOrWhiteSpace(s19Error) ? Loc.Get("FirmwareCompatibilityPending") : s19Error;
             FirmwareCompatibilityText.Text = Loc.Format("FirmwareCompatibilityS19ReadError", detail);
             FirmwareCompatibilityText.Foreground = ErrorBrush();
             _firmwareIdentityMatch = false;
@@ -605,7 +605,7 @@ public partial class FirmwareUpdateWindow : Window
     {
         if (_firmwareTarget == null || string.IsNullOrWhiteSpace(_ipAddress))
         {
-            throw new InvalidOperationException(BriveRen.Localization.Loc.Get("NoDeviceSelected"));
+            throw new InvalidOperationException(Loc.Get("NoDeviceSelected"));
         }
 
         var routeObjectType = _firmwareTarget.EffectiveRouteObjectType;
@@ -776,7 +776,7 @@ public partial class FirmwareUpdateWindow : Window
 
         if (_firmwareTarget == null || string.IsNullOrWhiteSpace(_ipAddress))
         {
-            throw new InvalidOperationException(BriveRen.Localization.Loc.Get("NoDeviceSelected"));
+            throw new InvalidOperationException(Loc.Get("NoDeviceSelected"));
         }
 
         if (PrepareCommsForBootAsync != null)
@@ -816,7 +816,7 @@ public partial class FirmwareUpdateWindow : Window
                 await appConnection.DisposeAsync();
             }
 
-            throw new InvalidOperationException(BriveRen.Localization.Loc.Get("FirmwareUpdateManualNeedBootFirst"));
+            throw new InvalidOperationException(Loc.Get("FirmwareUpdateManualNeedBootFirst"));
         }
 
         // A probe without a version keeps the previously known manual boot version.

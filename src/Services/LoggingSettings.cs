@@ -15,8 +15,8 @@ public static class LoggingSettingsStore
 {
     public const int DefaultLogIntervalSeconds = 5;
     public const int MinLogIntervalSeconds = 1;
-    public static readonly string DefaultLogFolderPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BriveRen", "Sensor Logs");
-    private static readonly string LegacyDefaultLogFolderPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BriveRen");
+    public static readonly string DefaultLogFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BriveRen", "Sensor Logs");
+    private static readonly string LegacyDefaultLogFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BriveRen");
 
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
     private static readonly string StoreDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BriveRen");

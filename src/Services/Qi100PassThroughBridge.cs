@@ -60,8 +60,8 @@ public static class Qi100HmiPassThroughBridge
         // The reply counts as expected if it is empty, a lone ">", ends with ">" or starts with
         // "!"; a reply such as "ok" is logged.
         if (trimmed is not ("" or ">") &&
-            !trimmed.EndsWith(">", System.StringComparison.Ordinal) &&
-            !trimmed.StartsWith("!", System.StringComparison.Ordinal))
+            !trimmed.EndsWith(">", StringComparison.Ordinal) &&
+            !trimmed.StartsWith("!", StringComparison.Ordinal))
             AppConsole.LogApplication("ptmode enable response: " + trimmed);
         // Transparent mode lets RD410 lwip tcp echo its own ">" prompts; NRs must ignore them.
         connection.SkipStandalonePromptLines = true;
@@ -96,7 +96,7 @@ public static class Qi100HmiPassThroughBridge
             AppConsole.LogApplication("HMI pass-through bridge disabled.");
             return true;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             AppConsole.LogApplication("HMI pass-through disable failed (ignored): " + ex.Message);
             // Any exception, cancellation included, is logged and swallowed, and both flags are

@@ -418,9 +418,8 @@ public static partial class SensorMetadataLoader
         }
 
         var value = AsciiProtocol.ParseSimpleResponse(response);
-        // The cast makes the conditional expression int?. An unparsable reply still gives 0, not
-        // null.
-        return byte.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? (int?)parsed : 0;
+        // An unparsable reply still gives 0, not null.
+        return byte.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
     }
 
     /// <summary>

@@ -70,7 +70,7 @@ public partial class ProductionSearchSettingsPage : UserControl
         }
     }
 
-    private void LogsGrid_OnPreviewMouseRightButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void LogsGrid_OnPreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
         if (sender is not DataGrid dataGrid)
         {
