@@ -750,14 +750,14 @@ public partial class FirmwareUpdateWindow : Window
         }
 
         AppConsole.LogApplication($"Verifying boot loader at {_ipAddress}…");
-        var (bridge, bootGreeting) = await Qi100BootloaderClient.ConnectAndVerifyAsync(
+        var (bootConnection, bootGreeting) = await Qi100BootloaderClient.ConnectAndVerifyAsync(
             _ipAddress,
             CancellationToken.None,
             _imageFirmwareVersion,
             routeObjectType,
             null);
 
-        return new BootLoaderSession(bridge, ownsConnection: true, passThroughActive: false, bootGreeting);
+        return new BootLoaderSession(bootConnection, ownsConnection: true, passThroughActive: false, bootGreeting);
     }
 
     /// <summary>

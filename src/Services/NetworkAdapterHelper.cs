@@ -60,13 +60,13 @@ public static class NetworkAdapterHelper
 
     private static IPAddress GetBroadcastAddress(IPAddress address, IPAddress subnetMask)
     {
-        var ipAdressBytes = address.GetAddressBytes();
+        var ipAddressBytes = address.GetAddressBytes();
         var subnetMaskBytes = subnetMask.GetAddressBytes();
-        var broadcastAddress = new byte[ipAdressBytes.Length];
+        var broadcastAddress = new byte[ipAddressBytes.Length];
 
         for (int i = 0; i < broadcastAddress.Length; i++)
         {
-            broadcastAddress[i] = (byte)(ipAdressBytes[i] | ~subnetMaskBytes[i]);
+            broadcastAddress[i] = (byte)(ipAddressBytes[i] | ~subnetMaskBytes[i]);
         }
 
         return new IPAddress(broadcastAddress);
